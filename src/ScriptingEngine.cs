@@ -88,7 +88,7 @@ namespace norviLio
 
 		/// <summary>
 		/// Loads the script from a file and runs it. The folder part of the path is kept as the
-		/// script's base path, so the name must contain a backslash or Substring throws.
+		/// script's base path, so the name must contain a backslash or a slash or Substring throws.
 		/// </summary>
 		public string RunScript(string ps_ScriptFile, List<string> pls_GlobalVars, bool pb_Debug, ListBox plst_Output)
 		{
@@ -107,7 +107,7 @@ namespace norviLio
 			io_ProgramCode = new clsProgramCode();
 
 			io_ProgramCode.is_FileName = ps_ScriptFile;
-			io_ProgramCode.is_Path = io_ProgramCode.is_FileName.Substring(0, io_ProgramCode.is_FileName.LastIndexOf('\\'));
+			io_ProgramCode.is_Path = io_ProgramCode.is_FileName.Substring(0, io_ProgramCode.is_FileName.LastIndexOfAny(new char[] { '\\', '/' }));
 
 			is_Error = "";
 

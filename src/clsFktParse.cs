@@ -1312,14 +1312,14 @@ namespace norviLio
                                 if (lo_Array != null)
                                 {
                                     // A count of 0 or less means "auto": probe keys 1, 2, 3...
-                                    // until one is both unset and holds the initial value, so the
+                                    // until one is unset (WriteArray stores no initial value), so the
                                     // run of filled elements is written. Example: with keys 1-3
                                     // set, the probe stops at 4 and li_Max becomes 3.
                                     int li_Max = IntVal(ls_Str3);
                                     if (li_Max <= 0)
                                     {
                                         li_Max = 1;
-                                        while (lo_Array.ReadArray(li_Max.ToString()) != lo_Array.is_InitValue || lo_Array.iht_Array.ContainsKey(li_Max.ToString()))
+                                        while (lo_Array.iht_Array.ContainsKey(li_Max.ToString()))
                                         {
                                             li_Max++;
                                         }

@@ -32,7 +32,7 @@ namespace norviLio
     internal void OpenScript(String ps_ScriptFile)
     {
       is_FileName = ps_ScriptFile;
-      is_Path = is_FileName.Substring(0, is_FileName.LastIndexOf('\\'));
+      is_Path = is_FileName.Substring(0, is_FileName.LastIndexOfAny(new char[] { '\\', '/' }));
       String[] lsa_Data = File.ReadAllLines(ps_ScriptFile);
       InitScript(lsa_Data);
     }
