@@ -55,9 +55,12 @@ namespace norviLio
         io_SE.ilst_Output.Items.Clear();
       }
 
+      ilst_Code.Clear();
       iht_GVars.Clear();
       ils_GVars.Clear();
       iht_Subs.Clear();
+      ils_Subs.Clear();
+      iht_Labels.Clear();
 
       if (io_StartupSub != null)
       {
