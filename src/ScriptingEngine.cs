@@ -177,9 +177,10 @@ namespace norviLio
                     // only safe when io_ProgramCode is new each time.
                     io_ProgramCode.ExtFuncEvent += new ExternalFunctionEventHandler(DoExtFunc);
 
+					ib_Debugging = pb_Debug;
+
 					if (pb_Debug)
 					{
-						ib_Debugging = true;
                         scriptTestForm = new frmScriptDebug(this);
 					}
 

@@ -291,9 +291,7 @@ namespace norviLio
                         continue;
 
                     case "LOG10":
-                        // The name passed for the error message is "10", so a wrong argument count
-                        // is reported as function 10.
-                        iParmCount = GetParmCount(iOuter, ref pls_Tokens, 1, "10", ref ps_Error);
+                        iParmCount = GetParmCount(iOuter, ref pls_Tokens, 1, "LOG10", ref ps_Error);
                         if (iParmCount == 1 && Parm1N(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ld_Num))
                         {
                             try

@@ -72,6 +72,20 @@ namespace norviLio.Tests
         }
 
         [Fact]
+        public void AfterADebugRun_StopInAPlainRunGoesOn()
+        {
+            using (clsTestHost.Answer(f => f is frmScriptDebug, f => f.Close()))
+            {
+                io_SE.RunScript(new[] { "SUB MAIN", "END SUB" }, null, true, null);
+            }
+            string ls_Error;
+            List<string> lls_Out = clsTestHost.Run(io_SE, out ls_Error, "SUB MAIN", "PRINT 1", "STOP", "PRINT 2", "END SUB");
+
+            Assert.Equal("", ls_Error);
+            Assert.Equal(new[] { "1", "2" }, lls_Out);
+        }
+
+        [Fact]
         public void Debugger_PauseHaltsARunningScriptAndClosingTheWindowEndsItAndClosesItsFiles()
         {
             string ls_File = Path.GetTempFileName();

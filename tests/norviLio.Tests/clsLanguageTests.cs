@@ -192,9 +192,9 @@ namespace norviLio.Tests
         [Fact]
         public void BuiltInFunctions_WrongArgumentCountIsAnError()
         {
-            Run("SUB MAIN", "PRINT LEFT(\"a\")", "END SUB");
+            Run("SUB MAIN", "PRINT LOG10(1, 2)", "END SUB");
 
-            Assert.Equal("Expression error: Invalid parameter count in function LEFT", is_Error);
+            Assert.Equal("Expression error: Invalid parameter count in function LOG10", is_Error);
         }
 
         [Fact]
