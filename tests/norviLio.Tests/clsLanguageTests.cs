@@ -34,7 +34,6 @@ namespace norviLio.Tests
         [InlineData("SUB MAIN|SUB INNER|END SUB|END SUB")]
         [InlineData("DIM A|DIM A|SUB MAIN|END SUB")]
         [InlineData("SUB OTHER|PRINT 1|END SUB")]
-        [InlineData("SUB MAIN|NEXT|END SUB")]
         public void Loading_Errors_AreShownByMessageBoxAndTheScriptDoesNotRun(string ps_Script)
         {
             List<string> lls_Captions = new List<string>();

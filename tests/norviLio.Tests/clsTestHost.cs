@@ -26,7 +26,7 @@ namespace norviLio.Tests
         }
 
         /// <summary>
-        /// Runs the lines as a script file in a folder of its own, with the given side files.
+        /// Writes the lines as main.bas in a folder of its own, with the given name/text side files.
         /// </summary>
         internal static string WriteScript(string[] pas_Lines, params string[] pas_SideFiles)
         {
