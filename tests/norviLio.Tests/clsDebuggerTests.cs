@@ -15,11 +15,6 @@ namespace norviLio.Tests
     {
         private ScriptingEngine io_SE = new ScriptingEngine();
 
-        private static List<string> Lines(ListBox po_List)
-        {
-            return po_List.Items.Cast<object>().Select(o => o.ToString()).ToList();
-        }
-
         private static void DoubleClickRow(frmScriptDebug po_Debug, string ps_Code)
         {
             po_Debug.lvSourceCode.Items.Cast<ListViewItem>().First(i => i.SubItems[1].Text == ps_Code).Selected = true;
@@ -46,13 +41,13 @@ namespace norviLio.Tests
                 lb_Visible = lo_Debug.Modal;
                 DoubleClickRow(lo_Debug, "PRINT \"b\"");
                 lo_Debug.tsbRun.PerformClick();
-                lls_AtBreak = Lines(lo_Debug.lstOutput);
+                lls_AtBreak = clsTestHost.Lines(lo_Debug.lstOutput);
                 lo_Debug.tsbTrace.PerformClick();
                 lo_Debug.tsbStep.PerformClick();
-                lls_AfterStep = Lines(lo_Debug.lstOutput);
+                lls_AfterStep = clsTestHost.Lines(lo_Debug.lstOutput);
                 ls_Value = lo_Debug.lvVars.Items.Cast<ListViewItem>().First(i => i.Text == "G").SubItems[2].Text;
                 lo_Debug.tsbRun.PerformClick();
-                lls_AtEnd = Lines(lo_Debug.lstOutput);
+                lls_AtEnd = clsTestHost.Lines(lo_Debug.lstOutput);
                 lb_EndedButtonsOff = !lo_Debug.tsbRun.Enabled && !lo_Debug.tsbStep.Enabled && !lo_Debug.tsbPause.Enabled;
                 lo_Debug.tsbStop.PerformClick();
             }))
@@ -123,7 +118,7 @@ namespace norviLio.Tests
                 lo_Debug.tsbOpen.PerformClick();
                 lls_Rows = lo_Debug.lvSourceCode.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).ToList();
                 lo_Debug.tsbRun.PerformClick();
-                lls_Out = Lines(lo_Debug.lstOutput);
+                lls_Out = clsTestHost.Lines(lo_Debug.lstOutput);
                 ls_Path = ls_NoMain;
                 lo_Debug.tsbOpen.PerformClick();
                 lb_NoMainButtonsOff = !lo_Debug.tsbRun.Enabled && !lo_Debug.tsbStep.Enabled;

@@ -22,7 +22,12 @@ namespace norviLio.Tests
         {
             ListBox lo_Output = new ListBox();
             ps_Error = po_SE.RunScript(pas_Lines, new List<string>(), false, lo_Output);
-            return lo_Output.Items.Cast<object>().Select(o => o.ToString()).ToList();
+            return Lines(lo_Output);
+        }
+
+        internal static List<string> Lines(ListBox po_List)
+        {
+            return po_List.Items.Cast<object>().Select(o => o.ToString()).ToList();
         }
 
         /// <summary>
