@@ -183,6 +183,11 @@ namespace norviLio
 					{
                         scriptTestForm = new frmScriptDebug(this);
 					}
+					else
+					{
+						// Loading clears the output list, so it must be this run's, not the last one's
+						ilst_Output = plst_Output;
+					}
 
 					io_ProgramCode.InitScript(pas_Script);
 

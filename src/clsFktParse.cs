@@ -129,6 +129,14 @@ namespace norviLio
                         case "/":
                         case "^":
                         case "&":
+                        case "<":
+                        case ">":
+                        case "=":
+                        case "<>":
+                        case "<=":
+                        case ">=":
+                        case "?":
+                        case "|":
                         case "(":
                         case ",":
                             // A sign directly before ")" or "," has no operand, so it is left
@@ -191,6 +199,9 @@ namespace norviLio
                     case "<":
                     case ">":
                     case "=":
+                    case "<>":
+                    case "<=":
+                    case ">=":
                         break;
 
                     case "ABS":
@@ -941,6 +952,7 @@ namespace norviLio
                             frmInputBox.io_SE = io_SE;
                             io_SE.is_InputBox = "";
                             frmInputBox.ShowDialog();
+                            frmInputBox.Dispose();
                             pls_Tokens[iOuter] = "\"" + io_SE.is_InputBox + "\"";
                             pi_ToRC -= 7;
                             KillTokens(iOuter + 1, 7, ref pls_Tokens);

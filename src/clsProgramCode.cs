@@ -99,7 +99,7 @@ namespace norviLio
             ilst_Code.Add(loCodeLine);
             continue;
           }
-          String ls_FileToInclude = pas_Data[i].Substring(8).Trim();
+          String ls_FileToInclude = pas_Data[i].Trim().Substring(8).Trim();
           // The start and end marker lines get debug line -1 because they have no row in the
           // source list. As comments they are removed before that index is used.
           clsCodeLine loCodeLine1 = new clsCodeLine("' >>>>>> Start of INCLUDE: " + ls_FileToInclude + " <<<<<<", -1, false);
@@ -400,9 +400,10 @@ namespace norviLio
           // Make sure it's not already been created
           if (iht_GVars.ContainsKey(ls_Data))
           {
-            SetCursor(i + 1);
+            // Both lines are given as source rows, as the hierarchy errors above give them.
+            SetCursor(ilst_Code[i].ii_DebugLine + 1);
             gVariable = (clsVariable)iht_GVars[ls_Data];
-            MessageBox.Show("Global variable '" + ls_Data + "' already defined! (lines " + gVariable.ii_Line + ", " + (i + 1).ToString() + ")", "Loading Script", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show("Global variable '" + ls_Data + "' already defined! (lines " + (ilst_Code[gVariable.ii_Line].ii_DebugLine + 1) + ", " + (ilst_Code[i].ii_DebugLine + 1).ToString() + ")", "Loading Script", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
           }
           iht_GVars.Add(ls_Data, gVariable);
@@ -447,7 +448,8 @@ namespace norviLio
             // The name and parameters are taken from the text around "(". For "SUB Foo(a, b)" the
             // name is FOO and the parameters are A and B; this assumes ")" is the last character.
             ls_Token1 = ls_Token1.Substring(1, ls_Token1.Length - 2).Trim();
-            string[] lsa_Data1 = ls_Token1.Split(',');
+            // Empty brackets declare no parameter.
+            string[] lsa_Data1 = ls_Token1 == "" ? new string[0] : ls_Token1.Split(',');
             for (int j = 0; j < lsa_Data1.Length; j++)
             {
               lo_Sub.ils_Parms.Add(lsa_Data1[j].Trim().ToUpper());
@@ -478,7 +480,7 @@ namespace norviLio
             lo_Sub.is_Name = ls_Token1.Substring(0, li_Pos1).ToUpper().Trim();
             ls_Token1 = ls_Token1.Substring(li_Pos1).Trim();
             ls_Token1 = ls_Token1.Substring(1, ls_Token1.Length - 2).Trim();
-            string[] lsa_Data1 = ls_Token1.Split(',');
+            string[] lsa_Data1 = ls_Token1 == "" ? new string[0] : ls_Token1.Split(',');
             for (int j = 0; j < lsa_Data1.Length; j++)
             {
               lo_Sub.ils_Parms.Add(lsa_Data1[j].Trim().ToUpper());

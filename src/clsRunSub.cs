@@ -70,6 +70,7 @@ namespace norviLio
         internal bool Run()
         {
             bool lb_First = true;
+            bool lb_Exit = false;
 
             do
             {
@@ -87,7 +88,7 @@ namespace norviLio
                     return false;
                 }
                 lb_First = false;
-                bool lb_Exit = false;
+                lb_Exit = false;
 
                 // The previous line's error is kept here before RunCmd clears is_Error. The ERR
                 // keyword in expressions reads this copy, so a handler line sees the error of the
@@ -105,7 +106,7 @@ namespace norviLio
 
                 if (lb_Exit)
                 {
-                    return true;
+                    break;
                 }
 
                 // No error label and no propagation to the caller means an error ends the run
@@ -134,21 +135,20 @@ namespace norviLio
                         // reached.
                         if (io_Stack.Count > 0)
                         {
-                            // Locals belong to the shared sub definition, so they are emptied
-                            // before that sub is left.
+                            // The locals of the sub being left are emptied.
                             io_ParentSub.iht_LVars.Clear();
                             io_ParentSub.ils_LVars.Clear();
                             do
                             {
                                 clsStackRecord o_SR = io_Stack.Pop();
-                                if (o_SR.sType == "S" || o_SR.sProc != io_ParentSub.is_Name)
+                                if (o_SR.sType == "S")
                                 {
                                     ii_PC = o_SR.iLine;
-                                    // The handler settings of the sub being left are reset,
-                                    // because the definition object is reused by the next call.
+                                    // The handler settings of the sub being left are reset.
                                     io_ParentSub.is_ErrorLabel = "";
                                     io_ParentSub.ib_Error2Caller = false;
-                                    io_ParentSub = (clsSubDefs)io_SE.io_ProgramCode.iht_Subs[o_SR.sParent];
+                                    // The call record holds the caller's own copy of its sub.
+                                    io_ParentSub = o_SR.cSub;
                                     if (io_ParentSub.is_ErrorLabel != "")
                                     {
                                         break;
@@ -167,8 +167,9 @@ namespace norviLio
                         else
                         {
                             // With no caller left, the program counter is set to the "no line"
-                            // value.
+                            // value and the run ends with the error.
                             ii_PC = -1;
+                            ib_Stop = true;
                         }
                     }
                }
@@ -176,8 +177,9 @@ namespace norviLio
             } while (!ib_Stop);
 
             // A pause (STOP while debugging) keeps the ten file slots open so that the run can
-            // resume. Any other end closes every open reader and writer.
-            if (!ib_Pause)
+            // resume, and so does the end of a function, for the expression that called it. Any
+            // other end closes every open reader and writer.
+            if (!ib_Pause && !(lb_Exit && is_StartSub != "MAIN"))
             {
                 for (int li_File = 0; li_File < 10; li_File++)
                 {
@@ -191,7 +193,7 @@ namespace norviLio
                     }
                 }
             }
-            return false;
+            return lb_Exit;
         }
 
         /// <summary>
@@ -301,7 +303,7 @@ namespace norviLio
                     // A quoted result has its quotes removed before it becomes the error text. The
                     // program counter is not advanced, so the error handling in Run decides where
                     // execution goes next.
-                    if(ls_ErrCode.Length > 1 && ls_ErrCode.Substring(0,1) == "\"")
+                    if(ls_ErrCode.Length > 1 && ls_ErrCode.Substring(0,1) == "\"" && ls_ErrCode.Substring(ls_ErrCode.Length - 1, 1) == "\"")
                     {
                         io_SE.is_Error = ls_ErrCode.Substring(1, ls_ErrCode.Length - 2);
                     }
@@ -362,14 +364,13 @@ namespace norviLio
                                 do
                                 {
                                     o_SR = io_Stack.Pop();
-                                } while (o_SR.sType != "S" && o_SR.sProc == io_ParentSub.is_Name);
+                                } while (o_SR.sType != "S");
                                 // Execution resumes on the line after the CALL.
                                 ii_PC = o_SR.iLine + 1;
-                                // Handler settings are cleared on the shared definition so the
-                                // next call of this sub starts without them.
+                                // Handler settings of the sub being left are cleared.
                                 io_ParentSub.is_ErrorLabel = "";
                                 io_ParentSub.ib_Error2Caller = false;
-                                io_ParentSub = (clsSubDefs)io_SE.io_ProgramCode.iht_Subs[o_SR.sParent];
+                                io_ParentSub = o_SR.cSub;
                                 lb_RefreshVars = true;
                             }
                             break;
@@ -392,14 +393,21 @@ namespace norviLio
                     switch(ls_ExitType)
                     {
                         case "SUB":
-                            // Without debugging, an EXIT SUB on an empty stack falls into the
-                            // unwinding branch, and so does any EXIT SUB with callers on the
-                            // stack.
-                            if (io_Stack.Count == 0 && io_SE.ib_Debugging)
+                            // Records of the loops the sub is left from come off first. With no
+                            // call record under them this is the outermost sub, and EXIT SUB ends
+                            // the program as END SUB does; otherwise it unwinds to the caller.
+                            while (io_Stack.Count > 0 && io_Stack.Peek().sType != "S")
                             {
-                                io_SE.ilst_Output.Items.Add("");
-                                io_SE.ilst_Output.Items.Add("Program finished.");
-                                io_SE.ilst_Output.SelectedIndex = io_SE.ilst_Output.Items.Count - 1;
+                                io_Stack.Pop();
+                            }
+                            if (io_Stack.Count == 0)
+                            {
+                                if (io_SE.ib_Debugging)
+                                {
+                                    io_SE.ilst_Output.Items.Add("");
+                                    io_SE.ilst_Output.Items.Add("Program finished.");
+                                    io_SE.ilst_Output.SelectedIndex = io_SE.ilst_Output.Items.Count - 1;
+                                }
                                 return true;
                             }
                             else
@@ -410,11 +418,11 @@ namespace norviLio
                                 do
                                 {
                                     o_SR = io_Stack.Pop();
-                                } while (o_SR.sType != "S" && o_SR.sProc == io_ParentSub.is_Name);
+                                } while (o_SR.sType != "S");
                                 ii_PC = o_SR.iLine + 1;
                                 io_ParentSub.is_ErrorLabel = "";
                                 io_ParentSub.ib_Error2Caller = false;
-                                io_ParentSub = (clsSubDefs)io_SE.io_ProgramCode.iht_Subs[o_SR.sParent];
+                                io_ParentSub = o_SR.cSub;
                                 lb_RefreshVars = true;
                             }
                             break;
@@ -550,6 +558,10 @@ namespace norviLio
                                 io_SE.is_Error = "Unknown subcommand ON ERROR RESUME " + ls_Parms;
                             }
                         }
+                        else
+                        {
+                            io_SE.is_Error = "Unknown subcommand ON ERROR " + ls_Parms;
+                        }
                     }
                     else
                     {
@@ -672,6 +684,8 @@ namespace norviLio
                                     if (li_Bracket == 0 && !lb_Quote)
                                     {
                                         ls_Parms = ls_Parms.Substring(li_Help + 1);
+                                        // The rest is the value, so the scan ends here.
+                                        li_Help = ls_Parms.Length;
                                     }
                                     break;
                             }
@@ -848,6 +862,8 @@ namespace norviLio
             int li_GotoLine;
             string ls_NestingCheck;
             string ls_Cmd;
+            // Loops that the jump leaves
+            int li_Left = 0;
 
             string ls_GotoLabel = ps_GotoLabel.ToUpper();
             if (io_SE.io_ProgramCode.iht_Labels.ContainsKey(ls_GotoLabel))
@@ -881,6 +897,10 @@ namespace norviLio
                                         return "GOTO hierarchy error (NEXT)";
                                     }
                                 }
+                                else
+                                {
+                                    li_Left++;
+                                }
                                 break;
                             case "DO":
                                 ls_NestingCheck += "D";
@@ -896,6 +916,10 @@ namespace norviLio
                                     {
                                         return "GOTO hierarchy error (LOOP)";
                                     }
+                                }
+                                else
+                                {
+                                    li_Left++;
                                 }
                                 break;
                             default: break;
@@ -922,6 +946,10 @@ namespace norviLio
                                         return "GOTO hierarchy error (NEXT)";
                                     }
                                 }
+                                else
+                                {
+                                    li_Left++;
+                                }
                                 break;
                             case "NEXT":
                                 ls_NestingCheck += "F";
@@ -938,6 +966,10 @@ namespace norviLio
                                         return "GOTO hierarchy error (LOOP)";
                                     }
                                 }
+                                else
+                                {
+                                    li_Left++;
+                                }
                                 break;
                             case "LOOP":
                                 ls_NestingCheck += "D";
@@ -952,6 +984,12 @@ namespace norviLio
                 if (ls_NestingCheck != "")
                 {
                     return "GOTO hierarchy error (GOTO to FOR/DO loop)";
+                }
+                // The records of the loops left come off the stack, so that an outer NEXT or
+                // LOOP finds its own.
+                for (; li_Left > 0 && io_Stack.Count > 0 && io_Stack.Peek().sType != "S"; li_Left--)
+                {
+                    io_Stack.Pop();
                 }
                 ii_PC = li_GotoLine;
             }
@@ -1085,8 +1123,8 @@ namespace norviLio
                 ls_Help = ls_Help.Substring(0, li_PosEqual).Trim();
                 if (ls_Help.IndexOf(".") < 0)
                 {
-                    // The call record is pushed before the sub is looked up, so it is already on
-                    // the stack when "Unknown subroutine" is returned.
+                    // The call record is pushed before the sub is looked up, and taken off again
+                    // when "Unknown subroutine" is returned.
                     clsStackRecord o_SR = new clsStackRecord(io_ParentSub.is_Name, "S", ii_PC, "", 0, io_ParentSub);
                     io_Stack.Push(o_SR);
                     if (io_SE.io_ProgramCode.iht_Subs.ContainsKey(ls_Help))
@@ -1098,7 +1136,9 @@ namespace norviLio
                         {
                             lb_Store = true;
                         }
-                        io_ParentSub = (clsSubDefs)io_SE.io_ProgramCode.iht_Subs[ls_Help];
+                        // Each call runs on its own copy of the sub, so a recursive call gets
+                        // locals of its own.
+                        io_ParentSub = new clsRunSub(ls_Help, ib_Debug, io_SE, true, (clsSubDefs)io_SE.io_ProgramCode.iht_Subs[ls_Help]).io_ParentSub;
                         io_ParentSub.is_ErrorLabel = "";
                         io_ParentSub.ib_Error2Caller = false;
                         if (lb_Store)
@@ -1108,6 +1148,7 @@ namespace norviLio
                     }
                     else
                     {
+                        io_Stack.Pop();
                         return "Unknown subroutine: " + ls_Help;
                     }
 
@@ -1148,7 +1189,7 @@ namespace norviLio
                     {
                         lb_Store = true;
                     }
-                    io_ParentSub = (clsSubDefs)io_SE.io_ProgramCode.iht_Subs[ls_Help];
+                    io_ParentSub = new clsRunSub(ls_Help, ib_Debug, io_SE, true, (clsSubDefs)io_SE.io_ProgramCode.iht_Subs[ls_Help]).io_ParentSub;
                     io_ParentSub.is_ErrorLabel = "";
                     io_ParentSub.ib_Error2Caller = false;
                     if (lb_Store)
@@ -1158,6 +1199,7 @@ namespace norviLio
                 }
                 else
                 {
+                    io_Stack.Pop();
                     return "Unknown subroutine: " + ls_Help;
                 }
                 ii_PC = io_ParentSub.ii_Line;
@@ -1758,7 +1800,7 @@ namespace norviLio
                         else
                         {
                             ls_Parms = Expression(lb_Parms.ToString(), ref lb_RefreshVars);
-                            if (ls_Parms.Length > 1 && ls_Parms.Substring(0, 1) == "\"" && ls_Parms.Substring(0, 1) == "\"")
+                            if (ls_Parms.Length > 1 && ls_Parms.Substring(0, 1) == "\"" && ls_Parms.Substring(ls_Parms.Length - 1, 1) == "\"")
                             {
                                 ls_Parms = ls_Parms.Substring(1, ls_Parms.Length - 2);
                             }
@@ -1778,7 +1820,7 @@ namespace norviLio
                         else
                         {
                             ls_Parms = Expression(lb_Parms.ToString(), ref lb_RefreshVars);
-                            if (ls_Parms.Length > 1 && ls_Parms.Substring(0, 1) == "\"" && ls_Parms.Substring(0, 1) == "\"")
+                            if (ls_Parms.Length > 1 && ls_Parms.Substring(0, 1) == "\"" && ls_Parms.Substring(ls_Parms.Length - 1, 1) == "\"")
                             {
                                 ls_Parms = ls_Parms.Substring(1, ls_Parms.Length - 2);
                             }
@@ -1794,7 +1836,7 @@ namespace norviLio
             if (lb_Parms.ToString() != "")
             {
                 ls_Parms = Expression(lb_Parms.ToString(), ref lb_RefreshVars);
-                if (ls_Parms.Length > 1 && ls_Parms.Substring(0, 1) == "\"" && ls_Parms.Substring(0, 1) == "\"")
+                if (ls_Parms.Length > 1 && ls_Parms.Substring(0, 1) == "\"" && ls_Parms.Substring(ls_Parms.Length - 1, 1) == "\"")
                 {
                     ls_Parms = ls_Parms.Substring(1, ls_Parms.Length - 2);
                 }

@@ -54,11 +54,12 @@ namespace norviLio.Tests
             List<string> lls_Out = Run("SUB MAIN", "DIM S = \"ab\"", "DIM X", "PRINT 2 + 3 * 2 ^ 2; \" \"; 10 / 4 - 1; \" \"; 2 ^ 3 ^ 2",
                 "PRINT S & \"c\" & 1 + 1; 10 > 9; \"10\" > \"9\"; \"a\" < \"b\"; \"B\" < \"a\"; 2 <> 2; 3 => 3",
                 "X = 3 > 2 AND 2 > 3", "PRINT X;", "X = 1 = 0 OR TRUE", "PRINT X; FALSE; PI",
-                "PRINT LEN(DATE); LEN(TIME); LEN(DATETIME); TIMER >= 0; APP_PATH", "END SUB");
+                "PRINT LEN(DATE); LEN(TIME); LEN(DATETIME); TIMER >= 0; APP_PATH",
+                "X = 3 <> (1 + 1) AND 3 >= (1 + 1) AND 0 > -1", "PRINT X; 3 <= (1 + 1)", "END SUB");
 
             Assert.Equal("", is_Error);
             Assert.Equal(new[] { "14 1.5 512", "abc2111101", "0", "103.141592653589",
-                "10819" + "1" + Environment.CurrentDirectory + "\\" }, lls_Out);
+                "10819" + "1" + Environment.CurrentDirectory + "\\", "10" }, lls_Out);
         }
 
         [Theory]
@@ -78,7 +79,7 @@ namespace norviLio.Tests
         [Fact]
         public void ControlFlow_BranchesLoopsSelectAndJumps()
         {
-            List<string> lls_Out = Run("SUB MAIN", "DIM I", "DIM N = 0", "DIM S = \"b\"",
+            List<string> lls_Out = Run("SUB MAIN", "DIM I", "DIM J", "DIM N = 0", "DIM S = \"b\"",
                 "IF N = 1 THEN", "PRINT \"one\"", "ELSEIF N = 0 THEN", "PRINT \"zero\"", "ELSE", "PRINT \"other\"", "END IF",
                 "IF N THEN", "PRINT \"no\"", "ELSE", "PRINT \"else\"", "END IF",
                 "FOR I = 10 TO 1 STEP -3", "PRINT \"for \"; I", "IF I < 5 THEN", "EXIT FOR", "END IF", "NEXT",
@@ -89,10 +90,12 @@ namespace norviLio.Tests
                 "SELECT CASE S", "CASE \"a\"", "PRINT \"a\"", "CASE \"b\"", "PRINT \"case b\"", "CASE ELSE", "PRINT \"else\"", "END SELECT",
                 "SELECT CASE 9", "CASE 1", "PRINT \"1\"", "CASE ELSE", "PRINT \"case else\"", "END SELECT",
                 "ON 2 GOTO L1,L2", "L1:", "PRINT \"L1\"", "L2:", "ON 5 GOTO L1,L2", "PRINT \"on out of range\"",
-                "GOTO L3", "PRINT \"skipped\"", "L3:", "END SUB");
+                "GOTO L3", "PRINT \"skipped\"", "L3:",
+                "FOR I = 1 TO 2", "FOR J = 1 TO 5", "IF J = 2 THEN", "GOTO OUT", "END IF", "NEXT", "OUT:", "PRINT \"out \"; I; J", "NEXT", "END SUB");
 
             Assert.Equal("", is_Error);
-            Assert.Equal(new[] { "zero", "else", "for 10", "for 7", "for 4", "while 3", "exit do 1", "case b", "case else", "on out of range" }, lls_Out);
+            Assert.Equal(new[] { "zero", "else", "for 10", "for 7", "for 4", "while 3", "exit do 1", "case b", "case else", "on out of range",
+                "out 12", "out 22" }, lls_Out);
         }
 
         [Theory]
@@ -100,6 +103,7 @@ namespace norviLio.Tests
         [InlineData("GOTO NOWHERE", "Goto label 'MAIN.NOWHERE' not found.")]
         [InlineData("FOR I = 1 TO 2 STEP 0|NEXT", "Syntax error in FOR statement: Step value is 0")]
         [InlineData("IF I = 1|END IF", "Syntax error in IF statement: THEN missing")]
+        [InlineData("ON ERROR FOO", "Unknown subcommand ON ERROR FOO")]
         public void ControlFlow_Errors(string ps_Lines, string ps_Error)
         {
             Run(("SUB MAIN|DIM I|" + ps_Lines + "|END SUB").Split('|'));
@@ -121,11 +125,25 @@ namespace norviLio.Tests
         }
 
         [Fact]
+        public void SubsAndFunctions_RecurseAndAreLeftFromInsideLoops()
+        {
+            List<string> lls_Out = Run("SUB MAIN", "DIM I", "CALL DOWN(2)", "CALL FIND()", "CALL JUMP", "FOR I = 1 TO 3", "EXIT SUB", "NEXT", "END SUB",
+                "SUB DOWN(N)", "IF N > 0 THEN", "CALL DOWN(N - 1)", "END IF", "PRINT \"down \"; N", "END SUB",
+                "SUB FIND()", "DIM I", "FOR I = 1 TO 5", "IF I = 2 THEN", "EXIT SUB", "END IF", "NEXT", "END SUB",
+                "SUB JUMP", "DO", "GOTO OUT", "LOOP", "OUT:", "PRINT \"jumped\"", "END SUB");
+
+            Assert.Equal("", is_Error);
+            Assert.Equal(new[] { "down 0", "down 1", "down 2", "jumped" }, lls_Out);
+        }
+
+        [Fact]
         public void SubsAndFunctions_UnknownSubroutineIsAnError()
         {
             Run("SUB MAIN", "CALL NOSUCH(1)", "END SUB");
-
             Assert.Equal("Unknown subroutine: NOSUCH", is_Error);
+
+            List<string> lls_Out = Run("SUB MAIN", "ON ERROR RESUME NEXT", "CALL NOSUCH(1)", "PRINT \"after\"", "END SUB");
+            Assert.Equal(new[] { "after" }, lls_Out);
         }
 
         [Fact]
@@ -137,7 +155,7 @@ namespace norviLio.Tests
                 "ON ERROR RESUME NEXT", "Z = 1 / 0", "PRINT \"resumed: \"; ERR",
                 "ON ERROR GOTO TOP", "CALL INNER", "PRINT \"not reached\"", "TOP:", "PRINT \"from inner: \"; LASTERR",
                 "ON ERROR GOTO 0", "RAISE \"final\"", "PRINT \"not reached\"", "END SUB",
-                "SUB INNER", "RAISE \"deep\"", "PRINT \"not reached\"", "END SUB");
+                "SUB INNER", "DIM I", "FOR I = 1 TO 2", "RAISE \"deep\"", "NEXT", "PRINT \"not reached\"", "END SUB");
 
             Assert.Equal("final", is_Error);
             Assert.Equal(new[] { "caught boom", "cleared []", "resumed: Calculation error: Division by zero",
@@ -156,13 +174,13 @@ namespace norviLio.Tests
         [Fact]
         public void Arrays_HoldElementsByIndexAndCanBeClearedAndSplit()
         {
-            List<string> lls_Out = Run("DIM @G", "SUB MAIN", "DIM @L = \"-\"", "DIM N", "@G(1) = \"x\"", "@G(2, 3) = 7", "@L(1) = 5",
-                "PRINT @G(1); @G(2,3); \"[\"; @G(9); \"]\"; @L(1); @L(2)",
+            List<string> lls_Out = Run("DIM @G", "SUB MAIN", "DIM @L = \"-\"", "DIM N", "@G(1) = \"x\"", "@G(2, 3) = 7", "@L(1) = 5", "@L(3) = 1 + (2 * 3)",
+                "PRINT @G(1); @G(2,3); \"[\"; @G(9); \"]\"; @L(1); @L(2); @L(3)",
                 "CLEAR @G", "PRINT \"[\"; @G(1); \"]\"",
                 "N = SPLIT(\"a;;c\", \";\", \"@G\")", "PRINT N; @G(1); @G(2); @G(3)", "END SUB");
 
             Assert.Equal("", is_Error);
-            Assert.Equal(new[] { "x7[]5-", "[]", "3ac" }, lls_Out);
+            Assert.Equal(new[] { "x7[]5-7", "[]", "3ac" }, lls_Out);
         }
 
         [Fact]
@@ -206,11 +224,13 @@ namespace norviLio.Tests
                 "F = OPEN(\"" + ls_File + "\", \"A\", 1)", "F = WRITE(1, \"line2\")", "F = CLOSE(1)",
                 "F = OPEN(\"" + ls_File + "\", \"I\", 2)", "DO UNTIL EOF(2)", "PRINT \"read \"; READ(2)", "LOOP", "F = CLOSE(2)",
                 "PRINT READFILE(\"" + ls_File + "\", \"@L\"); @L(2)", "@L(3) = \"three\"",
-                "PRINT WRITEFILE(\"" + ls_Copy + "\", \"@L\", 0)", "END SUB");
+                "PRINT WRITEFILE(\"" + ls_Copy + "\", \"@L\", 0)",
+                "F = OPEN(\"" + ls_File + "\", \"O\", 3)", "F = WRITE(3, \"not closed\")", "END SUB");
 
             Assert.Equal("", is_Error);
             Assert.Equal(new[] { "read line1", "read line2", "2line2", "3" }, lls_Out);
             Assert.Equal(new[] { "\"line1\"", "\"line2\"", "\"three\"" }, File.ReadAllLines(ls_Copy));
+            Assert.Equal(new[] { "not closed" }, File.ReadAllLines(ls_File));
         }
 
         [Fact]

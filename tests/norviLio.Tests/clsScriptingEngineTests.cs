@@ -40,12 +40,12 @@ namespace norviLio.Tests
         [Fact]
         public void RunScript_File_ReadsIncludesFromTheScriptsFolder()
         {
-            string ls_File = clsTestHost.WriteScript(new[] { "INCLUDE lib.bas", "SUB MAIN", "CALL HELLO", "END SUB" },
-                "lib.bas", "SUB HELLO\nPRINT \"from include\"\nEND SUB\n");
+            string ls_File = clsTestHost.WriteScript(new[] { "INCLUDE lib.bas", "\tINCLUDE two.bas", "SUB MAIN", "CALL HELLO", "CALL TWO", "END SUB" },
+                "lib.bas", "SUB HELLO\nPRINT \"from include\"\nEND SUB\n", "two.bas", "SUB TWO\nPRINT \"indented\"\nEND SUB\n");
             ListBox lo_Output = new ListBox();
 
             Assert.Equal("", io_SE.RunScript(ls_File, null, false, lo_Output));
-            Assert.Equal(new object[] { "from include" }, lo_Output.Items.Cast<object>());
+            Assert.Equal(new object[] { "from include", "indented" }, lo_Output.Items.Cast<object>());
         }
 
         [Fact]
