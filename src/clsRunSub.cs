@@ -88,7 +88,6 @@ namespace norviLio
                     return false;
                 }
                 lb_First = false;
-                lb_Exit = false;
 
                 // The previous line's error is kept here before RunCmd clears is_Error. The ERR
                 // keyword in expressions reads this copy, so a handler line sees the error of the
@@ -414,11 +413,8 @@ namespace norviLio
                             {
                                 io_ParentSub.iht_LVars.Clear();
                                 io_ParentSub.ils_LVars.Clear();
-                                clsStackRecord o_SR;
-                                do
-                                {
-                                    o_SR = io_Stack.Pop();
-                                } while (o_SR.sType != "S");
+                                // Only the call record is left on top.
+                                clsStackRecord o_SR = io_Stack.Pop();
                                 ii_PC = o_SR.iLine + 1;
                                 io_ParentSub.is_ErrorLabel = "";
                                 io_ParentSub.ib_Error2Caller = false;
