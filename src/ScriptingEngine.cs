@@ -154,7 +154,7 @@ namespace norviLio
 		internal string Run_Script(string[] pas_Script, List<string> pls_GlobalVars, bool pb_Debug, ListBox plst_Output)
 		{
 			ils_ResultData.Clear();
-            frmScriptDebug scriptTestForm = null;
+            frmScriptDebug lo_DebugForm = null;
 			
 			if (pb_Debug)
 			{
@@ -181,7 +181,7 @@ namespace norviLio
 
 					if (pb_Debug)
 					{
-                        scriptTestForm = new frmScriptDebug(this);
+                        lo_DebugForm = new frmScriptDebug(this);
 					}
 					else
 					{
@@ -229,7 +229,7 @@ namespace norviLio
 				{
 					if (!pb_Debug)
 					{
-						norviLio.frmScript blnd_ScriptForm = null;
+						frmScript lo_ScriptForm = null;
 
                         if (plst_Output != null)
                         {
@@ -239,10 +239,10 @@ namespace norviLio
                         {
                             // Without an output list the engine shows its own window and disposes
                             // of it once the startup sub returns.
-                            blnd_ScriptForm = new norviLio.frmScript(this); 
-                            blnd_ScriptForm.Show(); 
+                            lo_ScriptForm = new frmScript(this); 
+                            lo_ScriptForm.Show(); 
                      
-                            ilst_Output = blnd_ScriptForm.lstOutput;
+                            ilst_Output = lo_ScriptForm.lstOutput;
                         }
 
                         // These controls are used only by the debugger, so they are cleared so a
@@ -253,15 +253,15 @@ namespace norviLio
 
                         io_ProgramCode.io_StartupSub.Run();
 
-                        if (blnd_ScriptForm != null)
+                        if (lo_ScriptForm != null)
                         {
-                            blnd_ScriptForm.Dispose();
+                            lo_ScriptForm.Dispose();
                         } 
 					}
 					else
 					{
-						scriptTestForm.ShowDialog();
-                        scriptTestForm.Dispose();
+						lo_DebugForm.ShowDialog();
+                        lo_DebugForm.Dispose();
 					}
 				}
 			}
