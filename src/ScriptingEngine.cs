@@ -136,15 +136,7 @@ namespace norviLio
 
 			lo_SR.Close();
 
-			string[] las_Data = new string[lls_ListTmp.Count];
-
-			for (int x=0; x<lls_ListTmp.Count; x++)
-			{
-				las_Data[x] = lls_ListTmp[x];
-			}
-
-
-			return las_Data;
+			return lls_ListTmp.ToArray();
 		}
 
 		/// <summary>
@@ -427,17 +419,17 @@ namespace norviLio
 		{
 			// Handles 1 to 10 map to writer slots 0 to 9. An error text is returned instead of
 			// throwing; an empty string means the write succeeded.
-			if (pi_FileHandle >= 1 && pi_FileHandle <= 10)
+			if (pi_FileHandle >= 1 && pi_FileHandle <= io_ProgramCode.isw_Writer.Length)
 			{
-				if (io_ProgramCode.isw_Writer[(pi_FileHandle-1)] != null)
+				if (io_ProgramCode.isw_Writer[pi_FileHandle-1] != null)
 				{
 					if (pb_NewLine)
 					{
-						io_ProgramCode.isw_Writer[(pi_FileHandle-1)].WriteLine(ps_WriteData);
+						io_ProgramCode.isw_Writer[pi_FileHandle-1].WriteLine(ps_WriteData);
 					}
 					else
 					{
-						io_ProgramCode.isw_Writer[(pi_FileHandle-1)].Write(ps_WriteData);
+						io_ProgramCode.isw_Writer[pi_FileHandle-1].Write(ps_WriteData);
 					}
 					
 					return "";
