@@ -569,14 +569,14 @@ namespace norviLio
                             string ls_Option = ls_Parms.Substring(0, li_PosEqual).Trim();
                             int li_Option = IntVal(Expression(ls_Option, ref lb_RefreshVars));
                             ls_Parms = ls_Parms.Substring(li_PosEqual + 6).Trim();
-                            string[] ls_Options = ls_Parms.Split(',');
+                            string[] las_Options = ls_Parms.Split(',');
                             // The selector is 1-based. Example: with "ON n GOTO A,B,C", n = 2
                             // jumps to B. Values outside 1..3 (and non-numeric values, which
                             // IntVal turns into 0) simply continue with the next line, without an
                             // error.
-                            if (li_Option >= 1 && li_Option <= ls_Options.Length)
+                            if (li_Option >= 1 && li_Option <= las_Options.Length)
                             {
-                                ls_Option = ls_Options[li_Option - 1];
+                                ls_Option = las_Options[li_Option - 1];
                             }
                             else
                             {
@@ -639,7 +639,7 @@ namespace norviLio
                         // brackets. Text after an unquoted '=' at bracket depth 0 becomes the
                         // value to store. Example: "@A(1,2)=X" gives the indices "1" and "2" and
                         // the value "X".
-                        List<string> ils_Parms = new List<string>();
+                        List<string> lls_Parms = new List<string>();
 
                         li_Help = 0;
                         do
@@ -665,14 +665,14 @@ namespace norviLio
                                         li_Bracket--;
                                         if (li_Bracket == 0)
                                         {
-                                            ils_Parms.Add(ls_Parms.Substring(li_Start, li_Help - li_Start));
+                                            lls_Parms.Add(ls_Parms.Substring(li_Start, li_Help - li_Start));
                                         }
                                     }
                                     break;
                                 case ",":
                                     if (!lb_Quote && li_Bracket == 1)
                                     {
-                                        ils_Parms.Add(ls_Parms.Substring(li_Start, li_Help - li_Start));
+                                        lls_Parms.Add(ls_Parms.Substring(li_Start, li_Help - li_Start));
                                         li_Start = li_Help + 1;
                                     }
                                     break;
@@ -689,9 +689,9 @@ namespace norviLio
                         } while (li_Help < ls_Parms.Length);
 
                         li_Help = 0;
-                        while (li_Help < ils_Parms.Count)
+                        while (li_Help < lls_Parms.Count)
                         {
-                            ils_Parms[li_Help] = Expression(ils_Parms[li_Help].Trim(), ref lb_RefreshVars);
+                            lls_Parms[li_Help] = Expression(lls_Parms[li_Help].Trim(), ref lb_RefreshVars);
                             li_Help++;
                         }
                         // Indices and the value are evaluated only after the scan, all in the
@@ -702,31 +702,31 @@ namespace norviLio
                         {
                             // From one to eight indices are supported. Any other count matches no
                             // case, so nothing is written.
-                            switch (ils_Parms.Count)
+                            switch (lls_Parms.Count)
                             {
                                 case 1:
-                                    o_Var.WriteArray(ls_Parms, ils_Parms[0]);
+                                    o_Var.WriteArray(ls_Parms, lls_Parms[0]);
                                     break;
                                 case 2:
-                                    o_Var.WriteArray(ls_Parms, ils_Parms[0], ils_Parms[1]);
+                                    o_Var.WriteArray(ls_Parms, lls_Parms[0], lls_Parms[1]);
                                     break;
                                 case 3:
-                                    o_Var.WriteArray(ls_Parms, ils_Parms[0], ils_Parms[1], ils_Parms[2]);
+                                    o_Var.WriteArray(ls_Parms, lls_Parms[0], lls_Parms[1], lls_Parms[2]);
                                     break;
                                 case 4:
-                                    o_Var.WriteArray(ls_Parms, ils_Parms[0], ils_Parms[1], ils_Parms[2], ils_Parms[3]);
+                                    o_Var.WriteArray(ls_Parms, lls_Parms[0], lls_Parms[1], lls_Parms[2], lls_Parms[3]);
                                     break;
                                 case 5:
-                                    o_Var.WriteArray(ls_Parms, ils_Parms[0], ils_Parms[1], ils_Parms[2], ils_Parms[3], ils_Parms[4]);
+                                    o_Var.WriteArray(ls_Parms, lls_Parms[0], lls_Parms[1], lls_Parms[2], lls_Parms[3], lls_Parms[4]);
                                     break;
                                 case 6:
-                                    o_Var.WriteArray(ls_Parms, ils_Parms[0], ils_Parms[1], ils_Parms[2], ils_Parms[3], ils_Parms[4], ils_Parms[5]);
+                                    o_Var.WriteArray(ls_Parms, lls_Parms[0], lls_Parms[1], lls_Parms[2], lls_Parms[3], lls_Parms[4], lls_Parms[5]);
                                     break;
                                 case 7:
-                                    o_Var.WriteArray(ls_Parms, ils_Parms[0], ils_Parms[1], ils_Parms[2], ils_Parms[3], ils_Parms[4], ils_Parms[5], ils_Parms[6]);
+                                    o_Var.WriteArray(ls_Parms, lls_Parms[0], lls_Parms[1], lls_Parms[2], lls_Parms[3], lls_Parms[4], lls_Parms[5], lls_Parms[6]);
                                     break;
                                 case 8:
-                                    o_Var.WriteArray(ls_Parms, ils_Parms[0], ils_Parms[1], ils_Parms[2], ils_Parms[3], ils_Parms[4], ils_Parms[5], ils_Parms[6], ils_Parms[7]);
+                                    o_Var.WriteArray(ls_Parms, lls_Parms[0], lls_Parms[1], lls_Parms[2], lls_Parms[3], lls_Parms[4], lls_Parms[5], lls_Parms[6], lls_Parms[7]);
                                     break;
                             }
                         }
@@ -1050,22 +1050,22 @@ namespace norviLio
         /// </summary>
         private string cmdCALL(string ps_Call, ref bool lb_RefreshVars)
         {
-            List<string> ls_Parms = new List<string>();
+            List<string> lls_Parms = new List<string>();
             string ls_Help, ls_Help2;
 
             ls_Help = ps_Call;
             ls_Help = ls_Help.ToUpper();
-            int li_PosEqual = ls_Help.IndexOf("(");
-            if (li_PosEqual >= 0)
+            int li_PosBr = ls_Help.IndexOf("(");
+            if (li_PosBr >= 0)
             {
-                int li_LastEqual = ls_Help.LastIndexOf(")");
-                if (li_LastEqual < li_PosEqual)
+                int li_PosEnd = ls_Help.LastIndexOf(")");
+                if (li_PosEnd < li_PosBr)
                 {
                     return "Syntax error in CALL statement";
                 }
-                ps_Call = ps_Call.Substring(li_PosEqual + 1, li_LastEqual - li_PosEqual - 1).Trim();
-                li_LastEqual = 0;
-                bool li_Quote = false;
+                ps_Call = ps_Call.Substring(li_PosBr + 1, li_PosEnd - li_PosBr - 1).Trim();
+                li_PosEnd = 0;
+                bool lb_Quote = false;
                 int li_Bracket = 0;
                 // Splits the argument list at commas that are outside quotes and brackets.
                 // Example: "1, F(2,3), \"a,b\"" gives three arguments.
@@ -1074,16 +1074,16 @@ namespace norviLio
                     switch (ps_Call.Substring(li_Index, 1))
                     {
                         case "\"":
-                            li_Quote = !li_Quote;
+                            lb_Quote = !lb_Quote;
                             break;
                         case "(":
-                            if (!li_Quote)
+                            if (!lb_Quote)
                             {
                                 li_Bracket++;
                             }
                             break;
                         case ")":
-                            if (!li_Quote)
+                            if (!lb_Quote)
                             {
                                 li_Bracket--;
                             }
@@ -1093,30 +1093,30 @@ namespace norviLio
                             }
                             break;
                         case ",":
-                            if (!li_Quote && li_Bracket == 0)
+                            if (!lb_Quote && li_Bracket == 0)
                             {
-                                ls_Help2 = Expression(ps_Call.Substring(li_LastEqual, li_Index - li_LastEqual).Trim(), ref lb_RefreshVars);
+                                ls_Help2 = Expression(ps_Call.Substring(li_PosEnd, li_Index - li_PosEnd).Trim(), ref lb_RefreshVars);
                                 if (io_SE.is_Error != "")
                                 {
                                     return "Error in parameter list: " + io_SE.is_Error;
                                 }
-                                ls_Parms.Add(ls_Help2.Trim());
-                                li_LastEqual = li_Index + 1;
+                                lls_Parms.Add(ls_Help2.Trim());
+                                li_PosEnd = li_Index + 1;
                             }
                             break;
                     }
                 }
-                if (li_LastEqual < ps_Call.Length)
+                if (li_PosEnd < ps_Call.Length)
                 {
-                    ls_Help2 = Expression(ps_Call.Substring(li_LastEqual), ref lb_RefreshVars);
+                    ls_Help2 = Expression(ps_Call.Substring(li_PosEnd), ref lb_RefreshVars);
                     if (io_SE.is_Error != "")
                     {
                         return "Error in parameter list: " + io_SE.is_Error;
                     }
-                    ls_Parms.Add(ls_Help2);
+                    lls_Parms.Add(ls_Help2);
                 }
                 
-                ls_Help = ls_Help.Substring(0, li_PosEqual).Trim();
+                ls_Help = ls_Help.Substring(0, li_PosBr).Trim();
                 if (ls_Help.IndexOf(".") < 0)
                 {
                     // The call record is pushed before the sub is looked up, and taken off again
@@ -1154,9 +1154,9 @@ namespace norviLio
                     for (int ii = 0; ii < io_ParentSub.ils_Parms.Count; ii++)
                     {
                         string ls_PV = "";
-                        if (ii <= ls_Parms.Count - 1)
+                        if (ii <= lls_Parms.Count - 1)
                         {
-                            ls_PV = ls_Parms[ii];
+                            ls_PV = lls_Parms[ii];
                         }
                         clsVariable o_Var = new clsVariable(io_ParentSub.ils_Parms[ii], ls_PV, io_ParentSub.is_Name, io_ParentSub.ii_Line - 1);
                         io_ParentSub.ils_LVars.Add(io_ParentSub.ils_Parms[ii]);
@@ -1167,7 +1167,7 @@ namespace norviLio
                 {
                     // ExternalFunc reports failure through is_Error. Only on success does
                     // execution move past the CALL line.
-                    io_SE.io_ProgramCode.ExternalFunc(ls_Help, ref ls_Parms, ref io_SE.is_Error);
+                    io_SE.io_ProgramCode.ExternalFunc(ls_Help, ref lls_Parms, ref io_SE.is_Error);
                     if (io_SE.is_Error == "")
                     {
                         ii_PC++;
@@ -1202,7 +1202,7 @@ namespace norviLio
             }
             else
             {
-                io_SE.io_ProgramCode.ExternalFunc(ls_Help, ref ls_Parms, ref io_SE.is_Error);
+                io_SE.io_ProgramCode.ExternalFunc(ls_Help, ref lls_Parms, ref io_SE.is_Error);
                 if (io_SE.is_Error == "")
                 {
                     ii_PC++;
@@ -1750,7 +1750,7 @@ namespace norviLio
         /// </summary>
         private string cmdPRINT(string ps_Data, bool pb_PrintToResultData, ref bool lb_RefreshVars)
         {
-            StringBuilder lb_Parms = new StringBuilder("");
+            StringBuilder lsb_Parms = new StringBuilder("");
             string ls_Print = "";
             string ls_Parms = "";
 
@@ -1762,14 +1762,14 @@ namespace norviLio
                 {
                     case "\"":
                         lb_Quote = !lb_Quote;
-                        lb_Parms.Append(ps_Data.Substring(ii, 1));
+                        lsb_Parms.Append(ps_Data.Substring(ii, 1));
                         break;
                     case "(":
                         if (!lb_Quote)
                         {
                             li_Bracket++;
                         }
-                        lb_Parms.Append(ps_Data.Substring(ii, 1));
+                        lsb_Parms.Append(ps_Data.Substring(ii, 1));
                         break;
                     case ")":
                         if (!lb_Quote)
@@ -1780,28 +1780,28 @@ namespace norviLio
                         {
                             return "Bracket error in PRINT";
                         }
-                        lb_Parms.Append(ps_Data.Substring(ii, 1));
+                        lsb_Parms.Append(ps_Data.Substring(ii, 1));
                         break;
                     case " ":
                         if (lb_Quote)
                         {
-                            lb_Parms.Append(" ");
+                            lsb_Parms.Append(" ");
                         }
                         break;
                     case ",":
                         if (lb_Quote || li_Bracket > 0)
                         {
-                            lb_Parms.Append(ps_Data.Substring(ii, 1));
+                            lsb_Parms.Append(ps_Data.Substring(ii, 1));
                         }
                         else
                         {
-                            ls_Parms = Expression(lb_Parms.ToString(), ref lb_RefreshVars);
+                            ls_Parms = Expression(lsb_Parms.ToString(), ref lb_RefreshVars);
                             if (ls_Parms.Length > 1 && ls_Parms.Substring(0, 1) == "\"" && ls_Parms.Substring(ls_Parms.Length - 1, 1) == "\"")
                             {
                                 ls_Parms = ls_Parms.Substring(1, ls_Parms.Length - 2);
                             }
                             ls_Print += ls_Parms;
-                            lb_Parms.Clear();
+                            lsb_Parms.Clear();
                             while (ls_Print.Length % 8 != 0)
                             {
                                 ls_Print += " ";
@@ -1811,27 +1811,27 @@ namespace norviLio
                     case ";":
                         if (lb_Quote)
                         {
-                            lb_Parms.Append(ps_Data.Substring(ii, 1));
+                            lsb_Parms.Append(ps_Data.Substring(ii, 1));
                         }
                         else
                         {
-                            ls_Parms = Expression(lb_Parms.ToString(), ref lb_RefreshVars);
+                            ls_Parms = Expression(lsb_Parms.ToString(), ref lb_RefreshVars);
                             if (ls_Parms.Length > 1 && ls_Parms.Substring(0, 1) == "\"" && ls_Parms.Substring(ls_Parms.Length - 1, 1) == "\"")
                             {
                                 ls_Parms = ls_Parms.Substring(1, ls_Parms.Length - 2);
                             }
                             ls_Print += ls_Parms;
-                            lb_Parms.Clear();
+                            lsb_Parms.Clear();
                         }
                         break;
                     default:
-                        lb_Parms.Append(ps_Data.Substring(ii, 1));
+                        lsb_Parms.Append(ps_Data.Substring(ii, 1));
                         break;
                 }
             }
-            if (lb_Parms.ToString() != "")
+            if (lsb_Parms.ToString() != "")
             {
-                ls_Parms = Expression(lb_Parms.ToString(), ref lb_RefreshVars);
+                ls_Parms = Expression(lsb_Parms.ToString(), ref lb_RefreshVars);
                 if (ls_Parms.Length > 1 && ls_Parms.Substring(0, 1) == "\"" && ls_Parms.Substring(ls_Parms.Length - 1, 1) == "\"")
                 {
                     ls_Parms = ls_Parms.Substring(1, ls_Parms.Length - 2);
@@ -1954,16 +1954,16 @@ namespace norviLio
         /// </summary>
         internal static int IntVal(string ps_Data)
         {
-            int ii_RetVal = 0;
+            int li_RetVal = 0;
             if (ps_Data.Length > 1 && ps_Data.Substring(0, 1) == "\"" && ps_Data.Substring(ps_Data.Length - 1, 1) == "\"")
             {
-                int.TryParse(ps_Data.Substring(1,ps_Data.Length-2), out ii_RetVal);
+                int.TryParse(ps_Data.Substring(1,ps_Data.Length-2), out li_RetVal);
             }
             else
             {
-                int.TryParse(ps_Data, out ii_RetVal);
+                int.TryParse(ps_Data, out li_RetVal);
             }
-            return ii_RetVal;
+            return li_RetVal;
         }
 
         /*************************************************
@@ -1976,7 +1976,7 @@ namespace norviLio
         {
             int li_Help;
             int li_Help2;
-            StringBuilder lb_Check = new StringBuilder("");
+            StringBuilder lsb_Check = new StringBuilder("");
 
             // Builds a copy in which quoted text is masked by '_', so AND and OR are replaced only
             // outside strings. Both strings change in the same places, so their indices stay
@@ -1987,22 +1987,22 @@ namespace norviLio
                 if (ps_Expression.Substring(li_Help, 1) == "\"")
                 {
                     lb_Quote = !lb_Quote;
-                    lb_Check.Append("\"");
+                    lsb_Check.Append("\"");
                 }
                 else
                 {
                     if (lb_Quote)
                     {
-                        lb_Check.Append("_");
+                        lsb_Check.Append("_");
                     }
                     else
                     {
-                        lb_Check.Append(ps_Expression.Substring(li_Help, 1));
+                        lsb_Check.Append(ps_Expression.Substring(li_Help, 1));
                     }
                 }
             }
 
-            string ls_Help = lb_Check.ToString().ToUpper();
+            string ls_Help = lsb_Check.ToString().ToUpper();
             li_Help = ls_Help.IndexOf(" AND ");
             while (li_Help >= 0)
             {
@@ -2042,8 +2042,8 @@ namespace norviLio
                 }
             }
 
-            string ls_Quote = "";
-            List<string> ils_Help = new List<string>();
+            string ls_Token = "";
+            List<string> lls_Tokens = new List<string>();
             for (li_Help = 0; li_Help < ps_Expression.Length; li_Help++)
             {
                 ls_Help = ps_Expression.Substring(li_Help, 1);
@@ -2061,21 +2061,21 @@ namespace norviLio
                     case "=":
                     case "?":
                     case "|":
-                        if (ls_Quote != "")
+                        if (ls_Token != "")
                         {
-                            ils_Help.Add(ls_Quote);
+                            lls_Tokens.Add(ls_Token);
                         }
-                        ils_Help.Add(ls_Help);
-                        ls_Quote = "";
+                        lls_Tokens.Add(ls_Help);
+                        ls_Token = "";
                         break;
                     case "+":
                     case "-":
-                        if (ls_Quote != "")
+                        if (ls_Token != "")
                         {
-                            ils_Help.Add(ls_Quote);
+                            lls_Tokens.Add(ls_Token);
                         }
-                        ils_Help.Add(ls_Help);
-                        ls_Quote = "";
+                        lls_Tokens.Add(ls_Help);
+                        ls_Token = "";
                         break;
                     case "\"":
                         // A doubled quote inside a literal is an escaped quote. Example: "a""b"
@@ -2095,77 +2095,77 @@ namespace norviLio
                             }
                         }
                         string ls_Literal = ps_Expression.Substring(li_Help + 1, li_Help2 - li_Help - 1);
-                        ils_Help.Add("\"" + ls_Literal.Replace("\"\"", "\"") +"\"");
-                        ls_Quote = "";
+                        lls_Tokens.Add("\"" + ls_Literal.Replace("\"\"", "\"") +"\"");
+                        ls_Token = "";
                         li_Help = li_Help2;
                         break;
                     default:
-                        ls_Quote = ls_Quote + ls_Help;
+                        ls_Token = ls_Token + ls_Help;
                         break;
                 }
             }
-            if (ls_Quote != "")
+            if (ls_Token != "")
             {
-                ils_Help.Add(ls_Quote);
+                lls_Tokens.Add(ls_Token);
             }
 
-            for (li_Help = 0; li_Help < ils_Help.Count; li_Help++)
+            for (li_Help = 0; li_Help < lls_Tokens.Count; li_Help++)
             {
-                switch (ils_Help[li_Help].ToUpper())
+                switch (lls_Tokens[li_Help].ToUpper())
                 {
                     case "ERR":
                         // ERR is the error of the previous line; LASTERR is the last error
                         // reported and stays until CLEAR ERR.
-                        ils_Help[li_Help] = io_SE.is_PrevError;
+                        lls_Tokens[li_Help] = io_SE.is_PrevError;
                         break;
                     case "LASTERR":
-                        ils_Help[li_Help] = io_SE.is_LastError;
+                        lls_Tokens[li_Help] = io_SE.is_LastError;
                         break;
                     case "TRUE":
-                        ils_Help[li_Help] = "1";
+                        lls_Tokens[li_Help] = "1";
                         break;
                     case "FALSE":
-                        ils_Help[li_Help] = "0";
+                        lls_Tokens[li_Help] = "0";
                         break;
                     case "PI":
-                        ils_Help[li_Help] = "3.141592653589";
+                        lls_Tokens[li_Help] = "3.141592653589";
                         break;
                     case "TIMER":
-                        DateTime dt = DateTime.Now;
+                        DateTime ldt_Now = DateTime.Now;
                         // Seconds since midnight. Example: 01:00:00.500 gives 3600.5.
-                        float sek = dt.Hour * 3600 + dt.Minute * 60  + dt.Second + (dt.Millisecond / 1000f);
-                        ils_Help[li_Help] = sek.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
+                        float lf_Seconds = ldt_Now.Hour * 3600 + ldt_Now.Minute * 60  + ldt_Now.Second + (ldt_Now.Millisecond / 1000f);
+                        lls_Tokens[li_Help] = lf_Seconds.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
                         break;
                     case "DATETIME":
                     case "DATETIME$":
-                        ils_Help[li_Help] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                        lls_Tokens[li_Help] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                         break;
                     case "TIME":
                     case "TIME$":
-                        ils_Help[li_Help] = DateTime.Now.ToString("HH:mm:ss");
+                        lls_Tokens[li_Help] = DateTime.Now.ToString("HH:mm:ss");
                         break;
                     case "DATE":
                     case "DATE$":
-                        ils_Help[li_Help] = DateTime.Now.ToString("yyyy-MM-dd");
+                        lls_Tokens[li_Help] = DateTime.Now.ToString("yyyy-MM-dd");
                         break;
                     case "APP_PATH":
-                        ils_Help[li_Help] = Environment.CurrentDirectory;
-                        if (ils_Help[li_Help].Length > 0 && ils_Help[li_Help].Substring(ils_Help[li_Help].Length - 1, 1) != "\\")
+                        lls_Tokens[li_Help] = Environment.CurrentDirectory;
+                        if (lls_Tokens[li_Help].Length > 0 && lls_Tokens[li_Help].Substring(lls_Tokens[li_Help].Length - 1, 1) != "\\")
                         {
-                            ils_Help[li_Help] = ils_Help[li_Help] + "\\";
+                            lls_Tokens[li_Help] = lls_Tokens[li_Help] + "\\";
                         }
                         break;
                     default:
-                        if (ils_Help[li_Help] != "")
+                        if (lls_Tokens[li_Help] != "")
                         {
-                            char[] cls_Help = ils_Help[li_Help].Substring(0, 1).ToUpper().ToCharArray();
-                            if (cls_Help[0] >= 'A' && cls_Help[0] <= 'Z')
+                            char[] lca_Help = lls_Tokens[li_Help].Substring(0, 1).ToUpper().ToCharArray();
+                            if (lca_Help[0] >= 'A' && lca_Help[0] <= 'Z')
                             {
                                 // A name followed by "(" is left as a function call for FktParse;
                                 // any other name starting with a letter must be a variable.
-                                if (li_Help == ils_Help.Count - 1 || ils_Help[li_Help + 1] != "(")
+                                if (li_Help == lls_Tokens.Count - 1 || lls_Tokens[li_Help + 1] != "(")
                                 {
-                                    string ls_VarName = ils_Help[li_Help].ToUpper();
+                                    string ls_VarName = lls_Tokens[li_Help].ToUpper();
                                     clsVariable o_Var = FindVar(ls_VarName);
                                     if (o_Var == null)
                                     {
@@ -2173,7 +2173,7 @@ namespace norviLio
                                     }
                                     else
                                     {
-                                        ils_Help[li_Help] = o_Var.is_Value;
+                                        lls_Tokens[li_Help] = o_Var.is_Value;
                                     }
                                 }
                             }
@@ -2183,42 +2183,42 @@ namespace norviLio
             }
             // Joins two-character comparisons and normalises their spelling; "=>" becomes ">=".
             // The loop stops early so that a right operand always follows the operator.
-            for (li_Help = 1; li_Help < ils_Help.Count - 2; li_Help++)
+            for (li_Help = 1; li_Help < lls_Tokens.Count - 2; li_Help++)
             {
-                ls_Help = ils_Help[li_Help];
+                ls_Help = lls_Tokens[li_Help];
                 if (ls_Help == "=" || ls_Help == "<" || ls_Help == ">")
                 {
-                    ls_Help = ils_Help[li_Help + 1];
+                    ls_Help = lls_Tokens[li_Help + 1];
                     if (ls_Help == "=" || ls_Help == "<" || ls_Help == ">")
                     {
-                        ils_Help[li_Help] = ils_Help[li_Help] + ils_Help[li_Help + 1];
-                        ils_Help.RemoveAt(li_Help + 1);
-                        ls_Help = ils_Help[li_Help];
+                        lls_Tokens[li_Help] = lls_Tokens[li_Help] + lls_Tokens[li_Help + 1];
+                        lls_Tokens.RemoveAt(li_Help + 1);
+                        ls_Help = lls_Tokens[li_Help];
                         switch (ls_Help)
                         {
                             case "=>":
-                                ils_Help[li_Help] = ">=";
+                                lls_Tokens[li_Help] = ">=";
                                 break;
                             case "=<":
-                                ils_Help[li_Help] = "<=";
+                                lls_Tokens[li_Help] = "<=";
                                 break;
                             case "><":
-                                ils_Help[li_Help] = "<>";
+                                lls_Tokens[li_Help] = "<>";
                                 break;
                         }
                     }
                 }
             }
-            if (ils_Help.Count > 1)
+            if (lls_Tokens.Count > 1)
             {
                 clsFktParse o_FktParse = new clsFktParse();
                 o_FktParse.io_SE = io_SE;
                 li_Help = 0;
                 // FktParse reduces the token list in place; a fully evaluated expression leaves
                 // exactly one token.
-                o_FktParse.FktParse(0, ils_Help.Count - 1, ref li_Help, ref ils_Help, ref io_SE.is_Error, ref io_SE.io_ProgramCode.iht_Subs, ref io_ParentSub, ref ii_PC, ref lb_RefreshVars);
+                o_FktParse.FktParse(0, lls_Tokens.Count - 1, ref li_Help, ref lls_Tokens, ref io_SE.is_Error, ref io_SE.io_ProgramCode.iht_Subs, ref io_ParentSub, ref ii_PC, ref lb_RefreshVars);
             }
-            if (ils_Help.Count > 1)
+            if (lls_Tokens.Count > 1)
             {
                 io_SE.is_Error = "Expression error: " + io_SE.is_Error; ;
             }
@@ -2227,9 +2227,9 @@ namespace norviLio
             // apart from an empty value.
             if (io_SE.is_Error == "")
             {
-                if (ils_Help.Count > 0)
+                if (lls_Tokens.Count > 0)
                 {
-                    return ils_Help[0];
+                    return lls_Tokens[0];
                 }
                 else
                 {
