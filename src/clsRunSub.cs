@@ -180,7 +180,7 @@ namespace norviLio
             // other end closes every open reader and writer.
             if (!ib_Pause && !(lb_Exit && is_StartSub != "MAIN"))
             {
-                for (int li_File = 0; li_File < 10; li_File++)
+                for (int li_File = 0; li_File < io_SE.io_ProgramCode.isr_Reader.Length; li_File++)
                 {
                     if (io_SE.io_ProgramCode.isr_Reader[li_File] != null)
                     {
@@ -1510,7 +1510,7 @@ namespace norviLio
         /// </summary>
         private string cmdDO(string ps_Do, ref bool lb_RefreshVars)
         {
-            clsStackRecord o_SR = new clsStackRecord("", "d", ii_PC, "", 0F, io_ParentSub);
+            clsStackRecord o_SR = new clsStackRecord("", "d", ii_PC, "", 0, io_ParentSub);
             string ls_Help = ps_Do.ToUpper();
             if (ls_Help.Length > 5)
             {
@@ -2220,7 +2220,7 @@ namespace norviLio
             }
             if (lls_Tokens.Count > 1)
             {
-                io_SE.is_Error = "Expression error: " + io_SE.is_Error; ;
+                io_SE.is_Error = "Expression error: " + io_SE.is_Error;
             }
 
             // On an error the result is always "", and callers must check is_Error to tell it
