@@ -459,7 +459,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "VAL": //*BI*
+                    case "VAL":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 1, "VAL", ref ps_Error);
                         if (iParmCount == 1 && Parm1S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str))
                         {
@@ -509,7 +509,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "LEN": //*BI*
+                    case "LEN":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 1, "LEN", ref ps_Error);
                         if (iParmCount == 1 && Parm1S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str))
                         {
@@ -563,7 +563,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "ASC": //*BI*
+                    case "ASC":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 1, "ASC", ref ps_Error);
                         if (iParmCount == 1 && Parm1S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str))
                         {
@@ -583,7 +583,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "CHR": //*BI*
+                    case "CHR":
                     case "CHR$":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 1, "CHR", ref ps_Error);
                         if (iParmCount == 1 && Parm1N(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ld_Num))
@@ -603,7 +603,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "SPACE": //*BI*
+                    case "SPACE":
                     case "SPACE$":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 1, "SPACE", ref ps_Error);
                         if (iParmCount == 1 && Parm1N(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ld_Num))
@@ -629,7 +629,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "STRING": //*BI*
+                    case "STRING":
                     case "STRING$":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 2, "STRING", ref ps_Error);
                         if (iParmCount == 2 && Parm2S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str, ref ls_Str2))
@@ -656,7 +656,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "TRIM": //*BI*
+                    case "TRIM":
                     case "TRIM$":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 1, "TRIM", ref ps_Error);
                         if (iParmCount == 1 && Parm1S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str))
@@ -733,7 +733,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "UCASE": //*BI*
+                    case "UCASE":
                     case "UCASE$":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 1, "UCASE", ref ps_Error);
                         if (iParmCount == 1 && Parm1S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str))
@@ -758,7 +758,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "LCASE": //*BI*
+                    case "LCASE":
                     case "LCASE$":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 1, "LCASE", ref ps_Error);
                         if (iParmCount == 1 && Parm1S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str))
@@ -783,7 +783,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "LEFT": //*BI*
+                    case "LEFT":
                     case "LEFT$":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 2, "LEFT", ref ps_Error);
                         if (iParmCount == 2 && Parm2S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str, ref ls_Str2))
@@ -822,7 +822,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "RIGHT": //*BI*
+                    case "RIGHT":
                     case "RIGHT$":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 2, "RIGHT", ref ps_Error);
                         if (iParmCount == 2 && Parm2S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str, ref ls_Str2))
@@ -858,7 +858,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "MID": //*BI*
+                    case "MID":
                     case "MID$":
                         // -1 turns off the count check, because MID accepts 2 or 3 arguments.
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, -1, "MID", ref ps_Error);
@@ -911,7 +911,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "REPLACE": //*BI*
+                    case "REPLACE":
                     case "REPLACE$":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 3, "REPLACE", ref ps_Error);
                         if (iParmCount == 3 && Parm3S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str, ref ls_Str2, ref ls_Str3))
@@ -937,7 +937,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "INPUTBOX": //*BI*
+                    case "INPUTBOX":
                     case "INPUTBOX$":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 3, "INPUTBOX", ref ps_Error);
                         if (iParmCount == 3 && Parm3S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str, ref ls_Str2, ref ls_Str3))
@@ -959,7 +959,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "MSGBOX": //*BI*
+                    case "MSGBOX":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 3, "MSGBOX", ref ps_Error);
                         if (iParmCount == 3 && Parm3S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str, ref ls_Str2, ref ls_Str3))
                         {
@@ -1064,7 +1064,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "ISNUMERIC": //*BI*
+                    case "ISNUMERIC":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 1, "ISNUMERIC", ref ps_Error);
                         if (iParmCount == 1 && Parm1S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str))
                         {
@@ -1083,7 +1083,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "SPLIT": //*BI*
+                    case "SPLIT":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 3, "SPLIT", ref ps_Error);
                         if (iParmCount == 3 && Parm3S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str, ref ls_Str2, ref ls_Str3))
                         {
@@ -1115,7 +1115,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "OPEN": //*BI*
+                    case "OPEN":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 3, "OPEN", ref ps_Error);
                         if (iParmCount == 3 && Parm3S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str, ref ls_Str2, ref ls_Str3))
                         {
@@ -1165,7 +1165,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "CLOSE": //*BI*
+                    case "CLOSE":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 1, "CLOSE", ref ps_Error);
                         if (iParmCount == 1 && Parm1S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str))
                         {
@@ -1198,7 +1198,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "EOF": //*BI*
+                    case "EOF":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 1, "EOF", ref ps_Error);
                         if (iParmCount == 1 && Parm1S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str))
                         {
@@ -1228,7 +1228,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "READ": //*BI*
+                    case "READ":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 1, "READ", ref ps_Error);
                         if (iParmCount == 1 && Parm1S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str))
                         {
@@ -1251,7 +1251,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "WRITE": //*BI*
+                    case "WRITE":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 2, "WRITE", ref ps_Error);
                         if (iParmCount == 2 && Parm2S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str, ref ls_Str2))
                         {
@@ -1273,7 +1273,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "READFILE": //*BI*
+                    case "READFILE":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 2, "READFILE", ref ps_Error);
                         if (iParmCount == 2 && Parm2S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str, ref ls_Str2))
                         {
@@ -1311,7 +1311,7 @@ namespace norviLio
                         }
                         continue;
 
-                    case "WRITEFILE": //*BI*
+                    case "WRITEFILE":
                         iParmCount = GetParmCount(iOuter, ref pls_Tokens, 3, "WRITEFILE", ref ps_Error);
                         if (iParmCount == 3 && Parm3S(iOuter, pi_ToRC, ref pls_Tokens, ref ps_Error, ref ls_Str, ref ls_Str2, ref ls_Str3))
                         {
