@@ -945,14 +945,14 @@ namespace norviLio
                             // Modal dialog. The dialog writes its result into io_SE.is_InputBox,
                             // which is cleared first so a cancelled dialog returns an empty
                             // string.
-                            frmInputBox frmInputBox = new frmInputBox();
-                            frmInputBox.lblPrompt.Text = ls_Str;
-                            frmInputBox.Text = ls_Str2;
-                            frmInputBox.txtInput.Text = ls_Str3;
-                            frmInputBox.io_SE = io_SE;
+                            frmInputBox lo_InputBox = new frmInputBox();
+                            lo_InputBox.lblPrompt.Text = ls_Str;
+                            lo_InputBox.Text = ls_Str2;
+                            lo_InputBox.txtInput.Text = ls_Str3;
+                            lo_InputBox.io_SE = io_SE;
                             io_SE.is_InputBox = "";
-                            frmInputBox.ShowDialog();
-                            frmInputBox.Dispose();
+                            lo_InputBox.ShowDialog();
+                            lo_InputBox.Dispose();
                             pls_Tokens[iOuter] = "\"" + io_SE.is_InputBox + "\"";
                             pi_ToRC -= 7;
                             KillTokens(iOuter + 1, 7, ref pls_Tokens);
@@ -1544,8 +1544,8 @@ namespace norviLio
                     }
                     try
                     {
-                        double loPow = Math.Pow(DoubleVal(pls_Tokens[i - 1]), DoubleVal(pls_Tokens[i + 1]));
-                        pls_Tokens[i - 1] = loPow.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
+                        double ld_Pow = Math.Pow(DoubleVal(pls_Tokens[i - 1]), DoubleVal(pls_Tokens[i + 1]));
+                        pls_Tokens[i - 1] = ld_Pow.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
                         KillTokens(i, 2, ref pls_Tokens);
                         pi_ToRC -= 2;
                         continue;
@@ -1569,28 +1569,28 @@ namespace norviLio
                     }
                     try
                     {
-                        double lo_Num1 = DoubleVal(pls_Tokens[i - 1]);
-                        double lo_Num2 = DoubleVal(pls_Tokens[i + 1]);
-                        double loResult = 0.0;
+                        double ld_Num1 = DoubleVal(pls_Tokens[i - 1]);
+                        double ld_Num2 = DoubleVal(pls_Tokens[i + 1]);
+                        double ld_Result = 0.0;
                         if (pls_Tokens[i] == "*")
                         {
                             // multiply
-                            loResult = lo_Num1 * lo_Num2;
+                            ld_Result = ld_Num1 * ld_Num2;
                         }
                         else
                         {
                             // divide
-                            if (lo_Num2 == 0.0)
+                            if (ld_Num2 == 0.0)
                             {
-                                loResult = 0.0;
+                                ld_Result = 0.0;
                                 ps_Error = "Calculation error: Division by zero";
                             }
                             else
                             {
-                                loResult = lo_Num1 / lo_Num2;
+                                ld_Result = ld_Num1 / ld_Num2;
                             }
                         }
-                        pls_Tokens[i - 1] = loResult.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
+                        pls_Tokens[i - 1] = ld_Result.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
                         KillTokens(i, 2, ref pls_Tokens);
                         pi_ToRC -= 2;
                         i--;
@@ -1621,20 +1621,20 @@ namespace norviLio
                     }
                     try
                     {
-                        double lo_Num1 = DoubleVal(pls_Tokens[i - 1]);
-                        double lo_Num2 = DoubleVal(pls_Tokens[i + 1]);
-                        double loResult;
+                        double ld_Num1 = DoubleVal(pls_Tokens[i - 1]);
+                        double ld_Num2 = DoubleVal(pls_Tokens[i + 1]);
+                        double ld_Result;
                         if (pls_Tokens[i] == "+")
                         {
                             // add
-                            loResult = lo_Num1 + lo_Num2;
+                            ld_Result = ld_Num1 + ld_Num2;
                         }
                         else
                         {
                             // subtract
-                            loResult = lo_Num1 - lo_Num2;
+                            ld_Result = ld_Num1 - ld_Num2;
                         }
-                        pls_Tokens[i - 1] = loResult.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
+                        pls_Tokens[i - 1] = ld_Result.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
                         KillTokens(i, 2, ref pls_Tokens);
                         pi_ToRC -= 2;
                         i--;
@@ -2175,29 +2175,29 @@ namespace norviLio
         /// "-.". ".5" becomes "0.5", and "-.5" becomes "-0.5". It then requires both operands to be
         /// numeric. The tokens are rewritten in place.
         /// </summary>
-        private bool CheckNumeric(int l_Pos, ref List<string> pls_Tokens, ref string ps_Error)
+        private bool CheckNumeric(int pi_Pos, ref List<string> pls_Tokens, ref string ps_Error)
         {
-            if (pls_Tokens[(l_Pos - 1)].Length > 1 && pls_Tokens[l_Pos - 1].Substring(0, 2) == "-.")
+            if (pls_Tokens[(pi_Pos - 1)].Length > 1 && pls_Tokens[pi_Pos - 1].Substring(0, 2) == "-.")
             {
-                pls_Tokens[l_Pos - 1] = ("-0" + pls_Tokens[l_Pos - 1].Substring(1));
+                pls_Tokens[pi_Pos - 1] = ("-0" + pls_Tokens[pi_Pos - 1].Substring(1));
             }
 
-            if (pls_Tokens[(l_Pos + 1)].Length > 1 && pls_Tokens[(l_Pos + 1)].Substring(0, 2) == "-.")
+            if (pls_Tokens[(pi_Pos + 1)].Length > 1 && pls_Tokens[(pi_Pos + 1)].Substring(0, 2) == "-.")
             {
-                pls_Tokens[(l_Pos + 1)] = ("-0" + pls_Tokens[(l_Pos + 1)].Substring(1));
+                pls_Tokens[(pi_Pos + 1)] = ("-0" + pls_Tokens[(pi_Pos + 1)].Substring(1));
             }
 
-            if (pls_Tokens[(l_Pos - 1)] != "" && pls_Tokens[(l_Pos - 1)].Substring(0, 1) == ".")
+            if (pls_Tokens[(pi_Pos - 1)] != "" && pls_Tokens[(pi_Pos - 1)].Substring(0, 1) == ".")
             {
-                pls_Tokens[(l_Pos - 1)] = ("0" + pls_Tokens[(l_Pos - 1)]);
+                pls_Tokens[(pi_Pos - 1)] = ("0" + pls_Tokens[(pi_Pos - 1)]);
             }
 
-            if (pls_Tokens[(l_Pos + 1)] != "" && pls_Tokens[(l_Pos + 1)].Substring(0, 1) == ".")
+            if (pls_Tokens[(pi_Pos + 1)] != "" && pls_Tokens[(pi_Pos + 1)].Substring(0, 1) == ".")
             {
-                pls_Tokens[(l_Pos + 1)] = ("0" + pls_Tokens[(l_Pos + 1)]);
+                pls_Tokens[(pi_Pos + 1)] = ("0" + pls_Tokens[(pi_Pos + 1)]);
             }
 
-            if (!io_SE.io_ProgramCode.IsNumeric(pls_Tokens[(l_Pos - 1)]) || !io_SE.io_ProgramCode.IsNumeric(pls_Tokens[(l_Pos + 1)]))
+            if (!io_SE.io_ProgramCode.IsNumeric(pls_Tokens[(pi_Pos - 1)]) || !io_SE.io_ProgramCode.IsNumeric(pls_Tokens[(pi_Pos + 1)]))
             {
                 ps_Error = "Operand for arithmetic operation is not numeric";
                 return false;
@@ -2231,16 +2231,16 @@ namespace norviLio
         /// </summary>
         internal double DoubleVal(string ps_Data)
         {
-            double lo_Num = 0.0;
+            double ld_Num = 0.0;
             if (ps_Data.Length > 2 && ps_Data.Substring(0, 1) == "\"" && ps_Data.Substring(ps_Data.Length - 1, 1) == "\"")
             {
-                double.TryParse(ps_Data.Substring(1, ps_Data.Length - 2), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture.NumberFormat, out lo_Num);
+                double.TryParse(ps_Data.Substring(1, ps_Data.Length - 2), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture.NumberFormat, out ld_Num);
             }
             else
             {
-                double.TryParse(ps_Data, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture.NumberFormat, out lo_Num);
+                double.TryParse(ps_Data, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture.NumberFormat, out ld_Num);
             }
-            return lo_Num;
+            return ld_Num;
         }
     }
 }
