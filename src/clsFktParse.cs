@@ -118,7 +118,7 @@ namespace norviLio
                         pi_ToRC--;
                         continue;
                     }
-                    tok2 = pls_Tokens[(ip - 1)];
+                    tok2 = pls_Tokens[ip - 1];
                     // A sign right after another operator, an opening bracket or a comma is unary.
                     // After a value it stays a binary operator.
                     switch (tok2)
@@ -618,7 +618,7 @@ namespace norviLio
                                 {
                                     ls_Str += ls_Str;
                                 }
-                                pls_Tokens[iOuter] = "\"" + (ls_Str.Substring(0, (int)ld_Num)) + "\"";
+                                pls_Tokens[iOuter] = "\"" + ls_Str.Substring(0, (int)ld_Num) + "\"";
                             }
                             catch
                             {
@@ -645,7 +645,7 @@ namespace norviLio
                                 {
                                     ls_Str += ls_Str;
                                 }
-                                pls_Tokens[iOuter] = "\"" + (ls_Str.Substring(0, (int)ld_Num)) + "\"";
+                                pls_Tokens[iOuter] = "\"" + ls_Str.Substring(0, (int)ld_Num) + "\"";
                             }
                             catch
                             {
@@ -1363,14 +1363,14 @@ namespace norviLio
                     default:
                         // A bare "@name" that is not followed by "(" is only checked for
                         // existence. Its value is not substituted here.
-                        if (pls_Tokens[(iOuter + 1)] != "(" && lsFunc != "" && lsFunc.Substring(0, 1) == "@")
+                        if (pls_Tokens[iOuter + 1] != "(" && lsFunc != "" && lsFunc.Substring(0, 1) == "@")
                         {
                             if (io_SE.io_ProgramCode.FindVar(lsFunc) == null)
                             {
                                 ps_Error = "Collection variable invalid: " + lsFunc;
                             }
                         }
-                        else if (pls_Tokens[(iOuter + 1)] == "(")
+                        else if (pls_Tokens[iOuter + 1] == "(")
                         {
                             // either a Sub/Func/Array
                             List<string> lsParms = new List<string>();
@@ -1380,8 +1380,8 @@ namespace norviLio
                             // between. jz ends at the closing ")".
                             for (jz = iOuter + 3; jz < pls_Tokens.Count; jz += 2)
                             {
-                                lsParms.Add(pls_Tokens[(jz - 1)]);
-                                if (pls_Tokens[(jz)] == ")")
+                                lsParms.Add(pls_Tokens[jz - 1]);
+                                if (pls_Tokens[jz] == ")")
                                 {
                                     break;
                                 }
@@ -1523,7 +1523,7 @@ namespace norviLio
             // after functions have been resolved, remove unneeded brackets 
             for (int i = pi_FromTok; i <= (pi_ToRC - 2) ; i++)
             {
-                if (pls_Tokens[i] == "(" && pls_Tokens[(i + 2)] == ")")
+                if (pls_Tokens[i] == "(" && pls_Tokens[i + 2] == ")")
                 {
                     KillTokens(i + 2, 1, ref pls_Tokens);
                     KillTokens(i, 1, ref pls_Tokens);
@@ -2135,7 +2135,7 @@ namespace norviLio
                 return false;
             }
             ps_Error = "";
-            string ls_Num1 = pls_Tokens[(pi_Index + 2)];
+            string ls_Num1 = pls_Tokens[pi_Index + 2];
             if (ls_Num1.Length > 1 && ls_Num1.Substring(0, 1) == "\"")
             {
                 ls_Num1 = ls_Num1.Substring(1, ls_Num1.Length - 2);
@@ -2177,27 +2177,27 @@ namespace norviLio
         /// </summary>
         private bool CheckNumeric(int pi_Pos, ref List<string> pls_Tokens, ref string ps_Error)
         {
-            if (pls_Tokens[(pi_Pos - 1)].Length > 1 && pls_Tokens[pi_Pos - 1].Substring(0, 2) == "-.")
+            if (pls_Tokens[pi_Pos - 1].Length > 1 && pls_Tokens[pi_Pos - 1].Substring(0, 2) == "-.")
             {
-                pls_Tokens[pi_Pos - 1] = ("-0" + pls_Tokens[pi_Pos - 1].Substring(1));
+                pls_Tokens[pi_Pos - 1] = "-0" + pls_Tokens[pi_Pos - 1].Substring(1);
             }
 
-            if (pls_Tokens[(pi_Pos + 1)].Length > 1 && pls_Tokens[(pi_Pos + 1)].Substring(0, 2) == "-.")
+            if (pls_Tokens[pi_Pos + 1].Length > 1 && pls_Tokens[pi_Pos + 1].Substring(0, 2) == "-.")
             {
-                pls_Tokens[(pi_Pos + 1)] = ("-0" + pls_Tokens[(pi_Pos + 1)].Substring(1));
+                pls_Tokens[pi_Pos + 1] = "-0" + pls_Tokens[pi_Pos + 1].Substring(1);
             }
 
-            if (pls_Tokens[(pi_Pos - 1)] != "" && pls_Tokens[(pi_Pos - 1)].Substring(0, 1) == ".")
+            if (pls_Tokens[pi_Pos - 1] != "" && pls_Tokens[pi_Pos - 1].Substring(0, 1) == ".")
             {
-                pls_Tokens[(pi_Pos - 1)] = ("0" + pls_Tokens[(pi_Pos - 1)]);
+                pls_Tokens[pi_Pos - 1] = "0" + pls_Tokens[pi_Pos - 1];
             }
 
-            if (pls_Tokens[(pi_Pos + 1)] != "" && pls_Tokens[(pi_Pos + 1)].Substring(0, 1) == ".")
+            if (pls_Tokens[pi_Pos + 1] != "" && pls_Tokens[pi_Pos + 1].Substring(0, 1) == ".")
             {
-                pls_Tokens[(pi_Pos + 1)] = ("0" + pls_Tokens[(pi_Pos + 1)]);
+                pls_Tokens[pi_Pos + 1] = "0" + pls_Tokens[pi_Pos + 1];
             }
 
-            if (!io_SE.io_ProgramCode.IsNumeric(pls_Tokens[(pi_Pos - 1)]) || !io_SE.io_ProgramCode.IsNumeric(pls_Tokens[(pi_Pos + 1)]))
+            if (!io_SE.io_ProgramCode.IsNumeric(pls_Tokens[pi_Pos - 1]) || !io_SE.io_ProgramCode.IsNumeric(pls_Tokens[pi_Pos + 1]))
             {
                 ps_Error = "Operand for arithmetic operation is not numeric";
                 return false;
