@@ -38,7 +38,7 @@ namespace norviLio
     }
 
     // Load and parse a script from a string array (either opened file or debug window)
-    internal void InitScript(String[] pas_Parm)
+    internal void InitScript(String[] pas_Script)
     {
       if (io_SE.ilv_SourceCode != null)
       {
@@ -67,7 +67,7 @@ namespace norviLio
         io_StartupSub.io_Stack.Clear();
       }
 
-      InitializeScript(pas_Parm);
+      InitializeScript(pas_Script);
     }
 
     // Load and parse a script from a string array (either opened file or debug window)
