@@ -18,15 +18,9 @@ namespace norviLio
         internal Hashtable                iht_LVars           = new Hashtable();
         internal List<string>             ils_LVars           = new List<string>();
 
-        /// <summary>
-        /// These lists were already created by the field initializers; creating them again here
-        /// just replaces them with new empty ones.
-        /// </summary>
         internal clsSubDefs()
         {
             ils_Parms           = new List<string>();
-            iht_LVars           = new Hashtable();
-            ils_LVars           = new List<string>();
         }
     }
 }
